@@ -8,6 +8,7 @@ namespace Lib.Transfer
     {
         private FtpClient _client;
         private readonly FtpPath _path;
+        private Stream _writeStream;
 
         public FtpGetWriter(FtpPath path)
         {
@@ -16,12 +17,22 @@ namespace Lib.Transfer
 
         public void Dispose()
         {
+            if (_writeStream != null)
+            {
+                // Closing the stream (if not yet closed) ends the upload; the server's reply comes
+                // once the file is whole.
+                _writeStream.Dispose();
+                _client.GetReply();
+            }
+
             _client?.Dispose();
         }
 
         public (Stream writeStream, long startPosition, bool isInitPositionEqualsTotalSize) GetWriteStream()
         {
-            _client = new FtpClient(_path.Host, _path.UserName, _path.Password);
+            // The upload runs on this connection, so its reply can be read here.
+            _client = new FtpClient(_path.Host, _path.UserName, _path.Password)
+                { EnableThreadSafeDataConnections = false };
 
             if (_path.IsDir)
             {
@@ -64,11 +75,12 @@ namespace Lib.Transfer
             if (s < 0) s = 0;
 
             if (size == -1)
-                return (_client.OpenWrite(_path.Path, FtpDataType.Binary), s, false);
+                return (_writeStream = _client.OpenWrite(_path.Path, FtpDataType.Binary), s, false);
 
             try
             {
-                return (_client.OpenWrite(_path.Path, FtpDataType.Binary), s, false);
+                // Appends, so the bytes already there stay and the copy resumes at their end.
+                return (_writeStream = _client.OpenAppend(_path.Path, FtpDataType.Binary), s, false);
             }
             catch (FtpCommandException e)
             {
@@ -77,7 +89,7 @@ namespace Lib.Transfer
                 if (e.CompletionCode != "550") // 该target是文件夹,而string是文件名(我真没啥词了,是从文件夹开始下载文件),那么需要将string整个的覆盖掉
                     throw;
                 s = 0;
-                return (_client.OpenWrite(_path.Path, FtpDataType.Binary), s, false);
+                return (_writeStream = _client.OpenWrite(_path.Path, FtpDataType.Binary), s, false);
             }
         }
     }

@@ -1,9 +1,9 @@
 namespace Lib.Transfer
 {
     // ReSharper disable once InconsistentNaming
-    public class TwoSize
+    public class TwoSizesEventArgs
     {
-        public TwoSize(long currSize, long totalSize)
+        public TwoSizesEventArgs(long currSize, long totalSize)
         {
             CurrSize = currSize;
             TotalSize = totalSize;

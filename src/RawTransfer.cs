@@ -51,9 +51,9 @@ namespace Lib.Transfer
             {
                 try
                 {
-                    // DoTransfer(token) is called once and its Task is handed over, so whether a
-                    // retry runs the copy again depends on RetryAsync.
-                    await RetryTask.RetryAsync(DoTransfer(token), token,
+                    // The operation is handed over, so each retry runs the copy again and resumes
+                    // from the target's size.
+                    await RetryTask.RetryAsync(() => DoTransfer(token), token,
                         (str, ex) => { _log.LogInformation(str, ex); });
 
                     _log.LogInformation(_logPrefix + "Finished start.");
@@ -89,11 +89,10 @@ namespace Lib.Transfer
                 if (rw.IsFinished)
                 {
                     _log.LogInformation(_logPrefix + "rw.IsInitPositionEqualsTotalSize, return.");
-                    var total = rw.TotalSize;
                     var readerP = rw.InitPosition;
-                    // Arguments go in as (total, InitPosition); when the writer reports done,
-                    // TotalSize is still 0, so the numbers may not be in current/total order.
-                    ra.Post(() => OnProgress(new TwoSizesEventArgs(total, readerP)));
+                    // TotalSize stays 0 when done; the target's size is both what is done and the
+                    // total (100%).
+                    ra.Post(() => OnProgress(new TwoSizesEventArgs(readerP, readerP)));
                     return;
                 }
 

@@ -23,8 +23,9 @@ namespace Lib.Transfer
         public (Stream readStream, long total, bool isInitPositionEqualsTotalSize) GetReadStream(
             long initPosition)
         {
-            // The stream is handed over as it is, with no seek to initPosition.
             if (_path.StreamLength == initPosition) return (null, 0, true);
+            // The stream starts at initPosition, where the target's copy ends.
+            _path.Stream.Seek(initPosition, SeekOrigin.Begin);
             return (_path.Stream, _path.StreamLength, false);
         }
 

@@ -107,14 +107,14 @@ namespace Lib.Transfer.Tests
         {
             Assert.Equal(100, new ProgressEvent().DownLoaderProgress(0, 0).Progress);
             var events = new ProgressEvent();
-            events.DownLoaderProgress(0, 2048);
+            events.DownLoaderProgress(256, 2048);
             Thread.Sleep(200);
 
             var p = events.DownLoaderProgress(512, 2048);
 
             Assert.Equal(25, p.Progress);
-            // 512 bytes in 0.2 seconds or more.
-            Assert.InRange(p.Speed, 1, 512 / 0.2);
+            // 256 bytes since the first report, in 0.2 seconds or more.
+            Assert.InRange(p.Speed, 1, 256 / 0.2);
             Assert.Equal(1536 / p.Speed, p.LeftTime.TotalSeconds, 3);
         }
 

@@ -37,12 +37,7 @@ namespace Lib.Transfer.Tests
             File.WriteAllBytes(_servers.Local("/ftpsource/a.bin"), data);
 
             Assert.Null(Servers.Copy(Servers.FtpSource("/ftpsource/a.bin"), Servers.Target("/ftpcopy/a.bin")).fault);
-            var stream = new SourcePath
-            {
-                Type = SourcePathType.StreamPath, Path = "a.bin",
-                StreamPath = new StreamPath { Stream = new MemoryStream(data), StreamLength = data.Length }
-            };
-            Assert.Null(Servers.Copy(stream, Servers.Target("/streamcopy/a.bin")).fault);
+            Assert.Null(Servers.Copy(Servers.StreamSource(data), Servers.Target("/streamcopy/a.bin")).fault);
 
             Assert.Equal(data, File.ReadAllBytes(_servers.Local("/ftpcopy/a.bin")));
             Assert.Equal(data, File.ReadAllBytes(_servers.Local("/streamcopy/a.bin")));
@@ -73,13 +68,8 @@ namespace Lib.Transfer.Tests
             var data = Servers.Bytes(100_000, 4);
             Directory.CreateDirectory(_servers.Local("/part"));
             File.WriteAllBytes(_servers.Local("/part/a.bin"), data[..40_000]);
-            var source = new SourcePath
-            {
-                Type = SourcePathType.StreamPath, Path = "a.bin",
-                StreamPath = new StreamPath { Stream = new MemoryStream(data), StreamLength = data.Length }
-            };
 
-            var (fault, progress) = Servers.Copy(source, Servers.Target("/part/a.bin"));
+            var (fault, progress) = Servers.Copy(Servers.StreamSource(data), Servers.Target("/part/a.bin"));
 
             Assert.Null(fault);
             Assert.Equal(data, File.ReadAllBytes(_servers.Local("/part/a.bin")));

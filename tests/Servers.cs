@@ -105,6 +105,15 @@ namespace Lib.Transfer.Tests
             };
         }
 
+        public static SourcePath StreamSource(byte[] data)
+        {
+            return new SourcePath
+            {
+                Type = SourcePathType.StreamPath, Path = "a.bin",
+                StreamPath = new StreamPath { Stream = new MemoryStream(data), StreamLength = data.Length }
+            };
+        }
+
         /// <summary>
         ///     Runs a RawTransfer until Finished or Faulted, calling midway (if given) after the
         ///     first Progress: the fault (null when finished) and every Progress.

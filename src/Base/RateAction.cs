@@ -11,7 +11,7 @@ namespace Lib.Base
     {
         private readonly long _milliseconds;
         private readonly object _lock = new object();
-        private Stopwatch _lastRun;
+        private readonly Stopwatch _lastRun = new Stopwatch();
         private Action _held;
 
         public RateAction(int milliseconds)
@@ -23,14 +23,14 @@ namespace Lib.Base
         {
             lock (_lock)
             {
-                if (_lastRun != null && _lastRun.ElapsedMilliseconds < _milliseconds)
+                if (_lastRun.IsRunning && _lastRun.ElapsedMilliseconds < _milliseconds)
                 {
                     _held = action;
                     return;
                 }
 
                 _held = null;
-                _lastRun = Stopwatch.StartNew();
+                _lastRun.Restart();
             }
 
             // Run outside the lock: the action may wait on another thread that runs the held one.

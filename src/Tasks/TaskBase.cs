@@ -52,10 +52,7 @@ namespace Lib.Tasks
         {
             if (Status == TaskState.Running) return;
             SetStatus(TaskState.Running);
-            var handlers = Starting;
-            if (handlers == null) return;
-            foreach (Func<TaskBase, StaringEventArgs, Task> handler in handlers.GetInvocationList())
-                await handler(this, new StaringEventArgs());
+            await RaiseAsync(Starting, new StaringEventArgs());
         }
 
         public async Task PauseAsync()
@@ -63,10 +60,7 @@ namespace Lib.Tasks
             if (Status != TaskState.Running) return;
             // Paused before the handlers run, so a finish that comes while they stop the work wins.
             SetStatus(TaskState.Paused);
-            var handlers = Pausing;
-            if (handlers == null) return;
-            foreach (Func<TaskBase, CmdEventArgs, Task> handler in handlers.GetInvocationList())
-                await handler(this, new CmdEventArgs());
+            await RaiseAsync(Pausing, new CmdEventArgs());
         }
 
         protected Task FinishAsync()
@@ -84,6 +78,13 @@ namespace Lib.Tasks
         }
 
         protected abstract void Log(string msg, Exception ex = null);
+
+        // Awaits every handler, one after the other.
+        private async Task RaiseAsync<T>(Func<TaskBase, T, Task> handlers, T args)
+        {
+            if (handlers == null) return;
+            foreach (Func<TaskBase, T, Task> handler in handlers.GetInvocationList()) await handler(this, args);
+        }
 
         private void SetStatus(TaskState status)
         {

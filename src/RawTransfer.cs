@@ -30,9 +30,10 @@ namespace Lib.Transfer
         public void Pause()
         {
             // Cancel first, then wait, so Pause returns only after the running copy has stopped
-            // and its streams are disposed.
+            // and its streams are disposed. WaitAny does not throw, so a task cancelled before it
+            // began ends the pause quietly as well.
             _csc?.Cancel();
-            _task?.Wait();
+            if (_task != null) Task.WaitAny(_task);
         }
 
         public void Start()

@@ -53,6 +53,9 @@ namespace Lib.Transfer.Tests
             var (fault, _) = Servers.Copy(_servers.HttpSource("/slow/pause.bin"), Servers.Target("/pause/a.bin"), raw =>
             {
                 raw.Pause();
+                // A pause that comes before the copy has begun stops it quietly too.
+                raw.Start();
+                raw.Pause();
                 paused = new FileInfo(_servers.Local("/pause/a.bin")).Length;
                 raw.Start();
             });

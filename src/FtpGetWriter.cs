@@ -70,17 +70,17 @@ namespace Lib.Transfer
                     // ignored exist directory 550        
                 }
 
-            var s = size;
+            var startPosition = size;
             // A missing file reports -1; the resume position is kept at 0 or more.
-            if (s < 0) s = 0;
+            if (startPosition < 0) startPosition = 0;
 
             if (size == -1)
-                return (_writeStream = _client.OpenWrite(_path.Path, FtpDataType.Binary), s, false);
+                return (_writeStream = _client.OpenWrite(_path.Path, FtpDataType.Binary), startPosition, false);
 
             try
             {
                 // Appends, so the bytes already there stay and the copy resumes at their end.
-                return (_writeStream = _client.OpenAppend(_path.Path, FtpDataType.Binary), s, false);
+                return (_writeStream = _client.OpenAppend(_path.Path, FtpDataType.Binary), startPosition, false);
             }
             catch (FtpCommandException e)
             {
@@ -88,8 +88,8 @@ namespace Lib.Transfer
                 // rethrown.
                 if (e.CompletionCode != "550") // 该target是文件夹,而string是文件名(我真没啥词了,是从文件夹开始下载文件),那么需要将string整个的覆盖掉
                     throw;
-                s = 0;
-                return (_writeStream = _client.OpenWrite(_path.Path, FtpDataType.Binary), s, false);
+                startPosition = 0;
+                return (_writeStream = _client.OpenWrite(_path.Path, FtpDataType.Binary), startPosition, false);
             }
         }
     }

@@ -21,9 +21,9 @@ namespace Lib.Transfer
 
             // The reader is asked to start at the writer's current size, which is how a partial
             // copy resumes.
-            var (rsWriter, total, isInitPositionEqualsTotalSizeR) = _getReader.GetReadStream(writePosition);
+            var (rs, total, isInitPositionEqualsTotalSizeR) = _getReader.GetReadStream(writePosition);
             WriteStream = ws;
-            ReadStream = rsWriter;
+            ReadStream = rs;
             TotalSize = total;
             InitPosition = writePosition;
             IsFinished = isInitPositionEqualsTotalSizeR;

@@ -52,14 +52,14 @@ namespace Lib.Transfer
             _progressInvoker.Invoke();
         }
 
-        private Task TransferTask_Starting(TaskBase arg1, StaringEventArgs arg2)
+        private Task TransferTask_Starting(TaskBase sender, StaringEventArgs e)
         {
             return Task.Run(() => { _rawTransfer.Start(); });
         }
 
         public TransferPath TransferPath { get; }
 
-        private Task TransferTask_Pausing(TaskBase arg1, CmdEventArgs arg2)
+        private Task TransferTask_Pausing(TaskBase sender, CmdEventArgs e)
         {
             return Task.Run(() => { _rawTransfer.Pause(); });
         }

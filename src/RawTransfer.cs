@@ -90,10 +90,9 @@ namespace Lib.Transfer
                 if (rw.IsFinished)
                 {
                     _log.LogInformation(_logPrefix + "rw.IsInitPositionEqualsTotalSize, return.");
-                    var readerP = rw.InitPosition;
                     // TotalSize stays 0 when done; the target's size is both what is done and the
                     // total (100%).
-                    ra.Post(() => OnProgress(new TwoSizesEventArgs(readerP, readerP)));
+                    ra.Post(() => OnProgress(new TwoSizesEventArgs(rw.InitPosition, rw.InitPosition)));
                     return;
                 }
 
